@@ -204,6 +204,96 @@ public partial class FirmwareDefinition
 	}
 
 	/// <summary>
+	/// Reads the item's field, Bits bits from bit Start of its register, into the value its
+	/// DataType names and shows it in the title; type 0 is a config item, 1 a data item.
+	/// </summary>
+	public void UpdateItemFromRegister(int index, int type)
+	{
+		FirmwareItem item;
+		UInt32 mask, field;
+		int bits;
+		string data_type;
+
+		if(type == 0)
+			item = ConfigItems[index];
+		else
+			item = DataItems[index];
+
+		//a group's own slot holds no register field
+		if(index == (int)item.GetParentIndex())
+			return;
+
+		bits = (int)item.GetBits();
+		mask = (bits >= 32) ? 0xFFFFFFFF : ((1u << bits) - 1);
+		field = (Registers[item.GetAddress()].Contents >> (int)item.GetStart()) & mask;
+		data_type = item.GetDataType();
+
+		if(data_type == "binary" || data_type == "en/dis")
+			item.SetBinaryData(field != 0);
+		else if(data_type == "uint16" || data_type == "uint32")
+			item.SetUIntData(field);
+		else if(data_type == "int16" || data_type == "int32")
+			item.SetIntData((Int32)(field << (32 - bits)) >> (32 - bits));
+		else if(data_type == "option")
+			item.SetOptionSelection(field);
+		else if(data_type == "float")
+		{
+			//a whole register holds an IEEE-754 single, a narrower field a scaled signed integer
+			if(bits >= 32)
+				item.SetFloatData(BitConverter.ToSingle(BitConverter.GetBytes(field), 0));
+			else
+				item.SetFloatData(((Int32)(field << (32 - bits)) >> (32 - bits)) * item.GetScaleFactor());
+		}
+
+		item.SetTitle();
+	}
+
+	/// <summary>
+	/// Writes the item's value into its field of its register; the register's other bits stay.
+	/// </summary>
+	public void UpdateRegisterFromItem(int index, int type)
+	{
+		FirmwareItem item;
+		FirmwareRegister register;
+		UInt32 mask, field;
+		int bits;
+		string data_type;
+
+		if(type == 0)
+			item = ConfigItems[index];
+		else
+			item = DataItems[index];
+
+		if(index == (int)item.GetParentIndex())
+			return;
+
+		bits = (int)item.GetBits();
+		mask = (bits >= 32) ? 0xFFFFFFFF : ((1u << bits) - 1);
+		data_type = item.GetDataType();
+
+		if(data_type == "binary" || data_type == "en/dis")
+			field = item.GetBinaryData() ? 1u : 0u;
+		else if(data_type == "uint16" || data_type == "uint32")
+			field = item.GetUIntData();
+		else if(data_type == "int16" || data_type == "int32")
+			field = (UInt32)item.GetIntData();
+		else if(data_type == "option")
+			field = item.GetOptionSelection();
+		else if(data_type == "float")
+		{
+			if(bits >= 32)
+				field = BitConverter.ToUInt32(BitConverter.GetBytes(item.GetFloatData()), 0);
+			else
+				field = (UInt32)(Int32)Math.Round(item.GetFloatData() / item.GetScaleFactor());
+		}
+		else
+			return;
+
+		register = Registers[item.GetAddress()];
+		register.Contents = (register.Contents & ~(mask << (int)item.GetStart())) | ((field & mask) << (int)item.GetStart());
+	}
+
+	/// <summary>
 	/// Throws if no &lt;Register&gt; element with that address was in the file, as that slot stays
 	/// null.
 	/// </summary>
