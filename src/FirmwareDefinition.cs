@@ -205,27 +205,24 @@ public partial class FirmwareDefinition
 
 	/// <summary>
 	/// Reads the item's field, Bits bits from bit Start of its register, into the value its
-	/// DataType names and shows it in the title; type 0 is a config item, 1 a data item.
+	/// DataType names and shows it in the title.
 	/// </summary>
 	public void UpdateItemFromRegister(int index, int type)
 	{
 		FirmwareItem item;
-		UInt32 mask, field;
+		UInt32 field;
+		Int32 signed_field;
 		int bits;
 		string data_type;
 
-		if(type == 0)
-			item = ConfigItems[index];
-		else
-			item = DataItems[index];
-
-		//a group's own slot holds no register field
-		if(index == (int)item.GetParentIndex())
+		item = GetFieldItem(index, type);
+		if(item == null)
 			return;
 
 		bits = (int)item.GetBits();
-		mask = (bits >= 32) ? 0xFFFFFFFF : ((1u << bits) - 1);
-		field = (Registers[item.GetAddress()].Contents >> (int)item.GetStart()) & mask;
+		field = (Registers[item.GetAddress()].Contents >> (int)item.GetStart()) & GetFieldMask(bits);
+		//sign-extended from the field's top bit
+		signed_field = (Int32)(field << (32 - bits)) >> (32 - bits);
 		data_type = item.GetDataType();
 
 		if(data_type == "binary" || data_type == "en/dis")
@@ -233,7 +230,7 @@ public partial class FirmwareDefinition
 		else if(data_type == "uint16" || data_type == "uint32")
 			item.SetUIntData(field);
 		else if(data_type == "int16" || data_type == "int32")
-			item.SetIntData((Int32)(field << (32 - bits)) >> (32 - bits));
+			item.SetIntData(signed_field);
 		else if(data_type == "option")
 			item.SetOptionSelection(field);
 		else if(data_type == "float")
@@ -242,7 +239,7 @@ public partial class FirmwareDefinition
 			if(bits >= 32)
 				item.SetFloatData(BitConverter.ToSingle(BitConverter.GetBytes(field), 0));
 			else
-				item.SetFloatData(((Int32)(field << (32 - bits)) >> (32 - bits)) * item.GetScaleFactor());
+				item.SetFloatData(signed_field * item.GetScaleFactor());
 		}
 
 		item.SetTitle();
@@ -259,16 +256,12 @@ public partial class FirmwareDefinition
 		int bits;
 		string data_type;
 
-		if(type == 0)
-			item = ConfigItems[index];
-		else
-			item = DataItems[index];
-
-		if(index == (int)item.GetParentIndex())
+		item = GetFieldItem(index, type);
+		if(item == null)
 			return;
 
 		bits = (int)item.GetBits();
-		mask = (bits >= 32) ? 0xFFFFFFFF : ((1u << bits) - 1);
+		mask = GetFieldMask(bits);
 		data_type = item.GetDataType();
 
 		if(data_type == "binary" || data_type == "en/dis")
@@ -291,6 +284,30 @@ public partial class FirmwareDefinition
 
 		register = Registers[item.GetAddress()];
 		register.Contents = (register.Contents & ~(mask << (int)item.GetStart())) | ((field & mask) << (int)item.GetStart());
+	}
+
+	/// <summary>
+	/// The item that holds a register field: type 0 is a config item, 1 a data item; a group's own
+	/// slot holds no field and gives null.
+	/// </summary>
+	private FirmwareItem GetFieldItem(int index, int type)
+	{
+		FirmwareItem item;
+
+		if(type == 0)
+			item = ConfigItems[index];
+		else
+			item = DataItems[index];
+
+		if(index == (int)item.GetParentIndex())
+			return null;
+		return item;
+	}
+
+	//32 bits is the whole register (1u << 32 would be 1)
+	private static UInt32 GetFieldMask(int bits)
+	{
+		return (bits >= 32) ? 0xFFFFFFFF : ((1u << bits) - 1);
 	}
 
 	/// <summary>
