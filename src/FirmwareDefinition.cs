@@ -33,7 +33,7 @@ public partial class FirmwareDefinition
 		DataItems = new FirmwareItem[500];
 		ConfigItems = new FirmwareItem[500];
 		Registers = new FirmwareRegister[256];
-		Commands = new FirmwareCommand[85];
+		Commands = new FirmwareCommand[500];
 
 		ConfigItemCount = 0;
 		DataItemCount = 0;

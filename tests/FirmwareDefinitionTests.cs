@@ -75,6 +75,10 @@ public class FirmwareDefinitionTests
 		e = Assert.Throws<Exception>(() => new FirmwareDefinition().XML_parse(WriteTemp(
 			"<WELROTIA_FIRMWARE name=\"x\" id=\"1\" description=\"d\"><Register address=\"256\"/></WELROTIA_FIRMWARE>")));
 		Assert.Equal("Invalid register address specified in XML file.", e.Message);
+
+		e = Assert.Throws<Exception>(() => new FirmwareDefinition().XML_parse(WriteTemp(
+			"<WELROTIA_FIRMWARE name=\"x\" id=\"1\" description=\"d\">" + new String('-', 500).Replace("-", "<Command/>") + "</WELROTIA_FIRMWARE>")));
+		Assert.Equal("Number of commands exceeded the maximum allowed.", e.Message);
 	}
 
 	[Fact]
