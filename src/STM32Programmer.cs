@@ -117,58 +117,67 @@ class STM32Programmer : SerialPort
 
         fileLine = hexFile.ReadLine();
         UInt32 extended_address = 0;
-        while (fileLine != null)
+        // A line too short for its record or with a non-hex digit makes the file unreadable.
+        try
         {
-            entry = new HexEntry();
-            entry.RecordLength = Convert.ToByte(fileLine.Substring(1, 2), 16);
-            // The record address is only 16 bits; the upper half comes from the most recent type
-            // 04 record, OR-ed in below.
-            entry.Address = Convert.ToUInt16(fileLine.Substring(3, 4), 16);
-            entry.RecordType = Convert.ToByte(fileLine.Substring(7, 2), 16);
-            byte i;
-            for (i = 0; i < entry.RecordLength; i++)
+            while (fileLine != null)
             {
-                entry.data[i] = Convert.ToByte(fileLine.Substring(i * 2 + 9, 2), 16);
-            }
-            // The checksum sits after the data, at 9 + 2 * length; for a 16-byte record that is
-            // character 41.
-            entry.Checksum = Convert.ToByte(fileLine.Substring(entry.RecordLength * 2 + 9, 2), 16);
-            entry.Address |= extended_address;
-        
-            if (HexEntryCount > 0)
-            {
-                last_entry = HexEntries[HexEntryCount - 1];
-                // Merge only when both are data records and the new one starts where the last one
-                // ends, keeping the sum under 255 so it fits one write; e.g. 16-byte records at
-                // 0x08000000 and 0x08000010 become one 32-byte entry.
-                if (last_entry.RecordType == 0x00 && entry.RecordType == 0x00 && (last_entry.Address + last_entry.RecordLength == entry.Address) && ((last_entry.RecordLength + entry.RecordLength) < 0xFF))
+                entry = new HexEntry();
+                entry.RecordLength = Convert.ToByte(fileLine.Substring(1, 2), 16);
+                // The record address is only 16 bits; the upper half comes from the most recent type
+                // 04 record, OR-ed in below.
+                entry.Address = Convert.ToUInt16(fileLine.Substring(3, 4), 16);
+                entry.RecordType = Convert.ToByte(fileLine.Substring(7, 2), 16);
+                byte i;
+                for (i = 0; i < entry.RecordLength; i++)
                 {
-                    for (int j = 0; j < entry.RecordLength; j++)
-                        last_entry.data[last_entry.RecordLength + j] = entry.data[j];
+                    entry.data[i] = Convert.ToByte(fileLine.Substring(i * 2 + 9, 2), 16);
+                }
+                // The checksum sits after the data, at 9 + 2 * length; for a 16-byte record that is
+                // character 41.
+                entry.Checksum = Convert.ToByte(fileLine.Substring(entry.RecordLength * 2 + 9, 2), 16);
+                entry.Address |= extended_address;
+        
+                if (HexEntryCount > 0)
+                {
+                    last_entry = HexEntries[HexEntryCount - 1];
+                    // Merge only when both are data records and the new one starts where the last one
+                    // ends, keeping the sum under 255 so it fits one write; e.g. 16-byte records at
+                    // 0x08000000 and 0x08000010 become one 32-byte entry.
+                    if (last_entry.RecordType == 0x00 && entry.RecordType == 0x00 && (last_entry.Address + last_entry.RecordLength == entry.Address) && ((last_entry.RecordLength + entry.RecordLength) < 0xFF))
+                    {
+                        for (int j = 0; j < entry.RecordLength; j++)
+                            last_entry.data[last_entry.RecordLength + j] = entry.data[j];
 
-                    // The sum is below 255 by the check above, so the byte cast cannot wrap.
-                    last_entry.RecordLength = (byte)(last_entry.RecordLength + entry.RecordLength);
+                        // The sum is below 255 by the check above, so the byte cast cannot wrap.
+                        last_entry.RecordLength = (byte)(last_entry.RecordLength + entry.RecordLength);
+                    }
+                    else
+                    {
+                        HexEntries[HexEntryCount] = entry;
+                        HexEntryCount++;
+                    }
                 }
                 else
                 {
                     HexEntries[HexEntryCount] = entry;
                     HexEntryCount++;
                 }
+                if (entry.RecordType == 0x04)
+                {
+                    // A type 04 record gives the upper 16 address bits; e.g. data 08 00 makes
+                    // 0x08000000 the base for following records.
+                    extended_address = (UInt32)entry.data[0] << 24 | (UInt32)entry.data[1] << 16;
+                }
+                if (entry.RecordType == 0)
+                    FirmwareSize += entry.RecordLength;
+                fileLine = hexFile.ReadLine();
             }
-            else
-            {
-                HexEntries[HexEntryCount] = entry;
-                HexEntryCount++;
-            }
-            if (entry.RecordType == 0x04)
-            {
-                // A type 04 record gives the upper 16 address bits; e.g. data 08 00 makes
-                // 0x08000000 the base for following records.
-                extended_address = (UInt32)entry.data[0] << 24 | (UInt32)entry.data[1] << 16;
-            }
-            if (entry.RecordType == 0)
-                FirmwareSize += entry.RecordLength;
-            fileLine = hexFile.ReadLine();
+        }
+        catch (Exception)
+        {
+            hexFile.Close();
+            return 10;
         }
         hexFile.Close();
         raise_OnStatusChange("Firmware Loaded - Ready to Program.");

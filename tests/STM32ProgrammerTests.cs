@@ -30,7 +30,7 @@ public class STM32ProgrammerTests
 	}
 
 	[Fact]
-	public void LoadFirmwareCountsDataBytesAndReportsAMissingFile()
+	public void LoadFirmwareCountsDataBytesAndReportsAMissingOrBrokenFile()
 	{
 		STM32Programmer programmer = new STM32Programmer();
 		string status = null;
@@ -41,5 +41,6 @@ public class STM32ProgrammerTests
 		Assert.Equal("Firmware Loaded - Ready to Program.", status);
 
 		Assert.Equal(10, programmer.LoadFirmware(Path.Combine(Path.GetTempPath(), "missing.hex")));
+		Assert.Equal(10, programmer.LoadFirmware(FirmwareDefinitionTests.WriteTemp(File.ReadAllText(WriteHex(1)) + "\n")));
 	}
 }
