@@ -49,12 +49,9 @@ public partial class FirmwareDefinition
         XmlNodeList scripts;
 
         XmlDocument doc = null;
-		Exception e = null;
-		Exception parse_e = null;
 		XmlNode current_node = null;
 
 		scripts = null;
-		parse_e = null;
 		current_node = null;
 
 		doc = new XmlDocument();
@@ -66,8 +63,7 @@ public partial class FirmwareDefinition
 		}
 		catch(Exception ex )
 		{
-			e = ex;
-			throw e;
+			throw ex;
 		}
 
 		scripts = doc.GetElementsByTagName("WELROTIA_FIRMWARE");
@@ -85,8 +81,7 @@ public partial class FirmwareDefinition
 		}
 		catch(Exception ex)
 		{
-			parse_e = ex;
-			throw parse_e;
+			throw ex;
 		}
 		
 		current_node = doc.DocumentElement;

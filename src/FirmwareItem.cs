@@ -226,8 +226,7 @@ public class FirmwareItem : TreeNode
 	
 		if(DataType == "float")
 		{
-			float ss = FloatData;
-			data = ss.ToString();
+			data = FloatData.ToString();
 		}
 		else if(DataType == "binary" || DataType == "en/dis")
 		{
@@ -238,18 +237,15 @@ public class FirmwareItem : TreeNode
 		}
 		else if(DataType == "int16" || DataType == "int32")
 		{
-			Int32 ss = IntData;
-			data = ss.ToString();
+			data = IntData.ToString();
 		}
 		else if(DataType == "uint16" || DataType == "uint32")
 		{
-			UInt32 ss = UIntData;
-			data = ss.ToString();
+			data = UIntData.ToString();
 		}
 		else if(DataType == "option")
 		{
-			UInt32 ss = OptionSelection;
-			data = ss.ToString();
+			data = OptionSelection.ToString();
 		}
 		else
 		{

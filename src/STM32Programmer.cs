@@ -78,7 +78,6 @@ class STM32Programmer : SerialPort
         HexEntries = new HexEntry[10000];
         HexEntryCount = 0;
         FirmwareSize = 0;
-        HexEntryCount = 0;
     }
 
     public int OpenPort(string port_name, int baud_rate)
@@ -475,7 +474,6 @@ class STM32Programmer : SerialPort
     
     private int Cleanup(int returnval)
     {
-        int status = returnval;
-        return status;
+        return returnval;
     }
 }

@@ -88,7 +88,7 @@ class SerialPacket
 			 // in; only the low four bits survive, so 17 is stored as 1.
 			 _PacketDescriptor |= 0x3C;
 			 _PacketDescriptor ^= 0x3C;
-			 _PacketDescriptor |= (byte)((byte)(value) << 2);
+			 _PacketDescriptor |= (byte)(value << 2);
 		 }
 		 get
 		 {
@@ -168,7 +168,7 @@ class SerialPacket
 		 sum += _Address;
 
 		 for(i = 0;i < DataLength;i++)
-			 sum += (UInt16)Data[i];
+			 sum += Data[i];
 
 		 _Checksum = sum;
 	 }
