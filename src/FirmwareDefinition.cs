@@ -517,7 +517,7 @@ public partial class FirmwareDefinition
 				{
 					currentOption.Value = UInt32.Parse(value,System.Globalization.CultureInfo.InvariantCulture);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					// The failing text and option name are kept in the message; the parse
 					// exception itself is dropped.
@@ -548,7 +548,7 @@ public partial class FirmwareDefinition
 				{
 					currentCommand.Address = UInt32.Parse(value,System.Globalization.CultureInfo.InvariantCulture);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					throw new Exception("Address '" + value + "' for command with name '" + currentCommand.Name + "' is invalid."); 
 				}
@@ -579,7 +579,7 @@ public partial class FirmwareDefinition
 				uint addy = UInt32.Parse(value,System.Globalization.CultureInfo.InvariantCulture);
 				currentItem.SetAddress(addy);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				throw new Exception("Invalid address '" + value + "' found while parsing item with name '" + currentItem.Name + "'.");
 			}
@@ -591,7 +591,7 @@ public partial class FirmwareDefinition
 				uint bits = UInt32.Parse(value,System.Globalization.CultureInfo.InvariantCulture);
 				currentItem.SetBits(bits);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				throw new Exception("Invalid bit count '" + value + "' found while parsing item with name '" + currentItem.Name + "'.");
 			}
@@ -603,7 +603,7 @@ public partial class FirmwareDefinition
 				uint start = UInt32.Parse(value,System.Globalization.CultureInfo.InvariantCulture);
 				currentItem.SetStart(start);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				throw new Exception("Invalid start bit '" + value + "' found while parsing item with name '" + currentItem.Name + "'.");
 			}
@@ -619,7 +619,7 @@ public partial class FirmwareDefinition
 				float min = float.Parse(value,System.Globalization.CultureInfo.InvariantCulture);
 				currentItem.SetMin(min);
 			}
-			catch(Exception ex)
+			catch(Exception)
 			{
 				throw new Exception("Invalid min value '" + value + "' found while parsing item with name '" + currentItem.Name + "'.");
 			}
@@ -631,7 +631,7 @@ public partial class FirmwareDefinition
 				float max = float.Parse(value,System.Globalization.CultureInfo.InvariantCulture);
 				currentItem.SetMax(max);
 			}
-			catch(Exception ex)
+			catch(Exception)
 			{
 				throw new Exception("Invalid max value '" + value + "' found while parsing item with name '" + currentItem.Name + "'.");
 			}
@@ -643,7 +643,7 @@ public partial class FirmwareDefinition
 				float scale_factor = float.Parse(value,System.Globalization.CultureInfo.InvariantCulture);
 				currentItem.SetScaleFactor(scale_factor);
 			}
-			catch(Exception ex)
+			catch(Exception)
 			{
 				throw new Exception("Invalid scale factor '" + value + "' found while parsing item with name '" + currentItem.Name + "'.");
 			}
