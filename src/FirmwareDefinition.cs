@@ -332,10 +332,10 @@ public partial class FirmwareDefinition
 	{
 		XmlNode child_node;
 		int address;
-		string datas, noded;
+		string address_text, node_name;
 		
 		string parent_name = null;
-		noded = null;
+		node_name = null;
 		string child_name = null;
 		
 		IEnumerator ienum;
@@ -344,7 +344,7 @@ public partial class FirmwareDefinition
 		first_child = null;
 		ienum = null;
 		child_node = null;
-		datas = null;
+		address_text = null;
 
 		if(current_node.Name == "#comment")
 		{
@@ -353,14 +353,14 @@ public partial class FirmwareDefinition
 		else
 		{
 			parent_name = current_node.ParentNode.Name;
-			noded = current_node.Name;
+			node_name = current_node.Name;
 			first_child = current_node.FirstChild;
 
 			if(first_child != null && first_child.Name == "#text")
 			{
 				// An element whose first child is text is a leaf value; it is handed to SetData
 				// with its parent's name so SetData knows which object it fills.
-				SetData(parent_name, noded, current_node.FirstChild.Value);
+				SetData(parent_name, node_name, current_node.FirstChild.Value);
 			}
 			else
 			{
@@ -396,10 +396,10 @@ public partial class FirmwareDefinition
 					}
 					else if(child_name == "Register")
 					{
-						datas = child_node.Attributes.GetNamedItem("address").Value;
+						address_text = child_node.Attributes.GetNamedItem("address").Value;
 						// Address must be a plain decimal number in 0 to 255; a later register
 						// with the same address replaces the earlier one.
-						address = int.Parse(datas,System.Globalization.CultureInfo.InvariantCulture);
+						address = int.Parse(address_text,System.Globalization.CultureInfo.InvariantCulture);
 
 						if(address < 0 || address >= 256)
 							throw new System.Exception("Invalid register address specified in XML file.");

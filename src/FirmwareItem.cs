@@ -156,39 +156,39 @@ public class FirmwareItem : TreeNode
 	/*Function called to make an indentical copy of the object*/
 	public FirmwareItem Duplicate()
 	{
-		FirmwareItem no = null;
+		FirmwareItem copy = null;
 
-		no = new FirmwareItem();
-		no.Checked = this.Checked;
-		no.Name = this.Name;
-		no.Text = this.Text;
-		no.ToolTipText = this.ToolTipText;
+		copy = new FirmwareItem();
+		copy.Checked = this.Checked;
+		copy.Name = this.Name;
+		copy.Text = this.Text;
+		copy.ToolTipText = this.ToolTipText;
 
-		no.BaseText = this.BaseText;
-		no.Description = this.Description;
-		no.Address = this.Address;
-		no.Bits = this.Bits;
-		no.Start = this.Start;
-		no.DataType = this.DataType;
-		no.ValueAlign = this.ValueAlign;
-		no.Min = this.Min;
-		no.Max = this.Max;
-		no.ScaleFactor = this.ScaleFactor;
+		copy.BaseText = this.BaseText;
+		copy.Description = this.Description;
+		copy.Address = this.Address;
+		copy.Bits = this.Bits;
+		copy.Start = this.Start;
+		copy.DataType = this.DataType;
+		copy.ValueAlign = this.ValueAlign;
+		copy.Min = this.Min;
+		copy.Max = this.Max;
+		copy.ScaleFactor = this.ScaleFactor;
 	
-        no.FloatData = this.FloatData;
-        no.BinaryData = this.BinaryData;
-        no.UIntData = this.UIntData;
-        no.IntData = this.IntData;
-        no.StringData = this.StringData;
-		no.ParentIndex = this.ParentIndex;
+        copy.FloatData = this.FloatData;
+        copy.BinaryData = this.BinaryData;
+        copy.UIntData = this.UIntData;
+        copy.IntData = this.IntData;
+        copy.StringData = this.StringData;
+		copy.ParentIndex = this.ParentIndex;
 
 		// Only the array of references is copied, so the copy and the original share the same
 		// FirmwareOption objects.
-		this.Options.CopyTo(no.Options,0);
-		no.OptionCount = this.OptionCount;
-		no.OptionSelection = this.OptionSelection;
+		this.Options.CopyTo(copy.Options,0);
+		copy.OptionCount = this.OptionCount;
+		copy.OptionSelection = this.OptionSelection;
 	
-		return no;
+		return copy;
 	}
 
 	/// <summary>
